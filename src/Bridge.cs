@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using Evrovo.TelemetryBridge.Memory;
 
 namespace Evrovo.TelemetryBridge;
 

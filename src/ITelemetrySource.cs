@@ -19,7 +19,7 @@ namespace Evrovo.TelemetryBridge
     /// <summary>
     /// NoNewData sets no Data. Datagram is the only kind whose Data may be read.
     /// </summary>
-    public enum InputKind { Datagram, MemoryFrame, NoNewData }
+    public enum InputKind { Datagram, MemoryFrame, NoNewData, Tick }
 
     public enum StopReason { GameExited, BridgeClosing, OtherGameStarted, Faulted }
 }

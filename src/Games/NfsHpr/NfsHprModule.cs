@@ -232,7 +232,7 @@ public sealed class NfsHprModule : IGameModule
 
     public bool Step(in InputEvent input, OutputFrame frame)
     {
-        if (input.Kind == InputKind.None) return false;
+        if (input.Kind == InputKind.Tick) return false;
 
         ReadTuning();
 
