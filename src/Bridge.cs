@@ -140,6 +140,7 @@ public sealed class Bridge : IDisposable
             {
                 m.Configure(ctx);
                 active.Add(m);
+                SayIfTuningUnreadable(m);
             }
             catch (ArgumentException ex)                            // this game's own file is unusable
             {
@@ -163,6 +164,19 @@ public sealed class Bridge : IDisposable
             return $"\"{opt.ForcedGame}\" is switched off for this run (see above).";
         }
         return SelfCheck.Check(active, opt.DirtPort, opt.SrsPort, registered);
+    }
+
+    /// <summary>One line when the module's tuning file is beside the exe but cannot be read; none
+    /// when it is absent or readable.</summary>
+    void SayIfTuningUnreadable(IGameModule m)
+    {
+        string name;
+        try { name = m.TuningFileName; } catch { return; }
+        if (name == null) return;
+        string path = Path.Combine(env.BaseDirectory, name);
+        if (!Path.Exists(path)) return;
+        try { File.ReadAllBytes(path); }
+        catch (Exception ex) { env.Say($"{SafeName(m)}: {name} cannot be read ({ex.Message.TrimEnd('.')})."); }
     }
 
     /// <summary>
