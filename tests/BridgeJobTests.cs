@@ -330,6 +330,17 @@ public class BridgeJobTests
     }
 
     [Fact]
+    public void Prepare_says_which_tuning_file_beside_the_exe_cannot_be_read()
+    {
+        using var rig = new Rig();
+        Directory.CreateDirectory(rig.File(Titanfall2Module.TuningFile));
+        File.WriteAllText(rig.File("flatout4-tuning.cfg"), "roll 1\n");
+        Assert.Null(new Bridge(rig.Opt, rig.Env).Prepare());
+        Assert.Equal($"Titanfall 2 VR: titanfall2-srs-tuning.cfg cannot be read (Access to the path '{rig.File(Titanfall2Module.TuningFile)}' is denied).",
+            Assert.Single(rig.Said));
+    }
+
+    [Fact]
     public void A_fault_in_a_game_stops_its_sending_and_the_bridge_keeps_watching()
     {
         using var rig = new Rig();
