@@ -141,18 +141,40 @@ public sealed class RuleTests : IDisposable
     [Fact]
     public void The_shipped_tuning_files_hold_the_built_in_dials()
     {
-        List<float[]> Drive(IGameModule m, bool shipped, string file)
+        // a lap that moves every dial: swerves, slides, bumps, a hard stop and, for the racer, a
+        // jump in heading and the menu at the end
+        static string FlatOutLap(uint s)
+        {
+            static string J(string key, double v) => "\"" + key + "\":" + v.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            double slip = 0.5 * Math.Sin(s * 0.2);
+            return "{" + string.Join(",", J("OutputActive", 1), J("FrameValid", 1), J("DeltaTime", 0.016), J("RaceTimeMS", s * 16),
+                J("SpeedMps", s < 80 ? 30 + 10 * Math.Sin(s * 0.3) : Math.Max(0, 30 - (s - 80) * 2.0)), J("Brake", s % 10 / 5),
+                J("YawSpeed", Math.Sin(s * 0.5) * (s % 20 < 3 ? 5 : 0.5)), J("PitchDegrees", 3 * Math.Sin(s * 0.4)), J("RollDegrees", s % 5),
+                J("LateralSlipRL", slip), J("LateralSlipRR", slip), J("SuspensionVelocityFL", Math.Sin(s * 0.7))) + "}";
+        }
+        static byte[] RacerLap(uint s)
+        {
+            byte[] frame = RacerFrame(GalacticMagic, s, rollDeg: s % 5, speedKmh: s * 0.5f);
+            foreach (int o in new[] { 60, 64, 76, 80, 84, 88, 92, 96, 100, 132 })
+                BitConverter.TryWriteBytes(frame.AsSpan(o), (s * o % 9 - 4) * 2f);
+            BitConverter.TryWriteBytes(frame.AsSpan(136), s < 50 ? 0f : 120f);
+            frame[40] = (byte)(s < 50 ? 0 : 1);
+            frame[32] = (byte)(s < 100 ? 1 : 0);
+            return frame;
+        }
+        List<float> Drive(IGameModule m, bool shipped, string file)
         {
             if (shipped) File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(dir, file));
             Started(m, Context());
-            var sent = new List<float[]>();
-            for (uint s = 1; s <= 60; s++)
+            var sent = new List<float>();
+            for (uint s = 1; s <= 140; s++)
             {
-                var f = m is FlatOut4Module
-                    ? FlatOut(m, FlatOutJson(speedMps: 20 + s % 7, rollDeg: s % 5).Replace("\"Steering\":0.5", "\"Steering\":0,\"Brake\":1,\"RaceTimeMS\":" + s * 16))
-                    : Step(m, InputKind.MemoryFrame, RacerFrame(GalacticMagic, s, rollDeg: s % 5, speedKmh: 50 + s), s * Stopwatch.Frequency / 50);
-                sent.Add(new[] { f.Srs.Pitch, f.Srs.Roll, f.Srs.Yaw, f.Srs.LateralVelocity, f.Srs.LateralAcceleration, f.Srs.VerticalAcceleration,
-                    f.Srs.LongitudinalAcceleration, f.Srs.Speed, f.Srs.SteeringWheelAngle });
+                var f = new OutputFrame();
+                bool sends = m is FlatOut4Module
+                    ? m.Step(new InputEvent { Kind = InputKind.Datagram, Data = Encoding.UTF8.GetBytes(FlatOutLap(s)) }, f)
+                    : m.Step(new InputEvent { Kind = InputKind.MemoryFrame, Data = RacerLap(s), Timestamp = s * Stopwatch.Frequency / 100 }, f);
+                sent.AddRange(new[] { sends ? 1 : 0, f.Srs.Pitch, f.Srs.Roll, f.Srs.Yaw, f.Srs.LateralVelocity, f.Srs.LateralAcceleration,
+                    f.Srs.VerticalAcceleration, f.Srs.LongitudinalAcceleration, f.Srs.Speed, f.Srs.Rpm, f.Srs.MaxRpm, f.Srs.SteeringWheelAngle });
             }
             File.Delete(Path.Combine(dir, file));
             return sent;
