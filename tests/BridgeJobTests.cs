@@ -62,7 +62,11 @@ public class BridgeJobTests
         using var rig = new Rig();
         rig.Opt.ForcedGame = "flatout4";
         File.WriteAllText(rig.File("flatout4-tuning.cfg"), "roll 1\n");
+        string library = rig.File("Games"), installed = rig.InstallFlatOut(library);
+        Directory.CreateDirectory(Path.Combine(rig.Env.SteamRoot, "steamapps"));
+        File.WriteAllText(Path.Combine(rig.Env.SteamRoot, "steamapps", "libraryfolders.vdf"), "\"libraryfolders\" { \"1\" { \"path\"  \"" + library + "\" } }");
         rig.Start();
+        rig.WaitSaid("Game found: " + installed + " (left as it is");
         rig.WaitSaid("Listening for FlatOut 4 VR telemetry on port " + rig.FlatOutPort + ".");
 
         rig.SendFlatOut(FlatOutJson(speedMps: 20, rollDeg: 5));

@@ -72,12 +72,13 @@ sealed class Rig : IDisposable
 
     public string File(string name) => Path.Combine(Dir, name);
 
-    /// <summary>FlatOut 4's telemetry config in the Steam root: the game is installed.</summary>
-    public void InstallFlatOut()
+    /// <summary>FlatOut 4's telemetry config in a Steam library (the Steam root unless named): the game is installed.</summary>
+    public string InstallFlatOut(string library = null)
     {
-        string data = Path.Combine(Env.SteamRoot, "steamapps", "common", "Project Fox", "Data");
+        string data = Path.Combine(library ?? Env.SteamRoot, "steamapps", "common", "Project Fox", "Data");
         Directory.CreateDirectory(data);
         System.IO.File.WriteAllText(Path.Combine(data, "flatout_telemetry.cfg"), "");
+        return Path.Combine(data, "flatout_telemetry.cfg");
     }
 
     public void SetRunning(string process, bool on)
@@ -177,16 +178,23 @@ sealed class Rig : IDisposable
 
     public const uint GalacticMagic = 0x31545247, NfsMagic = 0x3150484E, TitanMagic = 0x54324654;
 
-    /// <summary>A version-1 frame of the Galactic Racer plugin or EVROVO NFS Motion, on track.</summary>
-    public static byte[] RacerFrame(uint magic, uint seq, float rollDeg = 10, float speedKmh = 100)
+    /// <summary>A mapping's bytes with the version-1 header: magic, version, header size 48, frame size, sequence.</summary>
+    static byte[] Header(int mappingSize, uint magic, uint frameSize, uint seq)
     {
-        var b = new byte[220];
-        void P(int o, float v) => BinaryPrimitives.WriteSingleLittleEndian(b.AsSpan(o), v);
+        var b = new byte[mappingSize];
         BinaryPrimitives.WriteUInt32LittleEndian(b, magic);
         BinaryPrimitives.WriteUInt16LittleEndian(b.AsSpan(4), 1);
         BinaryPrimitives.WriteUInt16LittleEndian(b.AsSpan(6), 48);
-        BinaryPrimitives.WriteUInt32LittleEndian(b.AsSpan(8), 216);
+        BinaryPrimitives.WriteUInt32LittleEndian(b.AsSpan(8), frameSize);
         BinaryPrimitives.WriteUInt32LittleEndian(b.AsSpan(12), seq);
+        return b;
+    }
+
+    /// <summary>A version-1 frame of the Galactic Racer plugin or EVROVO NFS Motion, on track.</summary>
+    public static byte[] RacerFrame(uint magic, uint seq, float rollDeg = 10, float speedKmh = 100)
+    {
+        byte[] b = Header(220, magic, 216, seq);
+        void P(int o, float v) => BinaryPrimitives.WriteSingleLittleEndian(b.AsSpan(o), v);
         BinaryPrimitives.WriteInt32LittleEndian(b.AsSpan(32), 1);
         BinaryPrimitives.WriteInt32LittleEndian(b.AsSpan(36), 1);
         P(20, 0.01f); P(48, speedKmh / 3.6f); P(52, speedKmh); P(128, rollDeg);
@@ -196,23 +204,17 @@ sealed class Rig : IDisposable
     public const uint TitanLive = Games.Titanfall2.Titanfall2Module.FGameRunning | Games.Titanfall2.Titanfall2Module.FValidPlayer |
         Games.Titanfall2.Titanfall2Module.FAlive | Games.Titanfall2.Titanfall2Module.FIsTitan | Games.Titanfall2.Titanfall2Module.FOnGround;
 
-    /// <summary>A Titanfall 2 VR frame: moving forward (+x) at vx in/s since t0, stamped now.</summary>
-    public static byte[] TitanFrame(uint seq, long qpc, double seconds, uint flags = TitanLive, float vx = 200,
-        float dodge = 100, int cinematic = 0)
+    /// <summary>A Titanfall 2 VR frame stamped qpc: moving along x at 200 in/s for that many seconds.</summary>
+    public static byte[] TitanFrame(uint seq, long qpc, double seconds, uint flags = TitanLive, int cinematic = 0)
     {
-        var b = new byte[176];
+        byte[] b = Header(176, TitanMagic, 172, seq);
         void P(int o, float v) => BinaryPrimitives.WriteSingleLittleEndian(b.AsSpan(o), v);
-        BinaryPrimitives.WriteUInt32LittleEndian(b, TitanMagic);
-        BinaryPrimitives.WriteUInt16LittleEndian(b.AsSpan(4), 1);
-        BinaryPrimitives.WriteUInt16LittleEndian(b.AsSpan(6), 48);
-        BinaryPrimitives.WriteUInt32LittleEndian(b.AsSpan(8), 172);
-        BinaryPrimitives.WriteUInt32LittleEndian(b.AsSpan(12), seq);
         BinaryPrimitives.WriteUInt32LittleEndian(b.AsSpan(16), flags);
         BinaryPrimitives.WriteDoubleLittleEndian(b.AsSpan(24), seconds);
         BinaryPrimitives.WriteUInt64LittleEndian(b.AsSpan(32), (ulong)qpc);
         BinaryPrimitives.WriteUInt64LittleEndian(b.AsSpan(40), (ulong)Stopwatch.Frequency);
-        P(48, vx); P(60, (float)(vx * seconds));
-        P(108, 100); P(112, 100); P(120, 100); P(124, dodge);
+        P(48, 200); P(60, (float)(200 * seconds));
+        P(108, 100); P(112, 100); P(120, 100); P(124, 100);   // health, max health, max shield, dodge power
         BinaryPrimitives.WriteInt32LittleEndian(b.AsSpan(128), cinematic);
         return b;
     }
