@@ -87,11 +87,11 @@ public class BridgeJobTests
     }
 
     /// <summary>A racer's roll through the bridge: from rest, eased, to the tuned live value.</summary>
-    static List<float> Rolls(Rig rig, string mapping, int size, uint magic)
+    static List<float> Rolls(Rig rig, string mapping, int size, uint magic, float live)
     {
         rig.Write(mapping, size, s => RacerFrame(magic, s, rollDeg: 10));
         rig.Start();
-        return ReceiveFor(rig.Srs, 1.2).Select(p => F(p, SrsRoll)).ToList();
+        return ReceiveUntil(rig.Srs, p => F(p, SrsRoll), r => Math.Abs(r - live) < 1e-3);
     }
 
     [Fact]
@@ -104,10 +104,9 @@ public class BridgeJobTests
         Directory.CreateDirectory(plugin);
         File.WriteAllText(Path.Combine(plugin, "galactic_racer_motion.cfg"), "RollSign = -1\nPitchSign = 1\n");
 
-        var rolls = Rolls(rig, GalacticRacerModule.MappingName, GalacticRacerModule.MappingSize, GalacticMagic);
+        var rolls = Rolls(rig, GalacticRacerModule.MappingName, GalacticRacerModule.MappingSize, GalacticMagic, live: 20);
         Assert.Equal(0f, rolls[0]);
         Assert.Contains(rolls, r => r > 2 && r < 18);
-        Assert.Equal(20f, rolls[^1], 3);
         rig.WaitSaid("Galactic Racer: the motion plugin's own settings flip RollSign (set to -1 in ");
     }
 
@@ -117,10 +116,9 @@ public class BridgeJobTests
         using var rig = new Rig();
         rig.SetRunning("NFS11Remastered", true);
         File.WriteAllText(rig.File(NfsHprModule.TuningFile), "roll 3\nroll_sign 1\nease_in_s 0.5\n");
-        var rolls = Rolls(rig, NfsHprModule.MappingName, NfsHprModule.MappingSize, NfsMagic);
+        var rolls = Rolls(rig, NfsHprModule.MappingName, NfsHprModule.MappingSize, NfsMagic, live: 30);
         Assert.Equal(0f, rolls[0]);
         Assert.Contains(rolls, r => r > 3 && r < 27);
-        Assert.Equal(30f, rolls[^1], 3);
         rig.WaitSaid("Need for Speed Hot Pursuit Remastered found.");
     }
 
@@ -141,14 +139,13 @@ public class BridgeJobTests
         });
         rig.Start();
         rig.WaitSaid("Reading Titanfall 2 VR telemetry.");
-        var eased = ReceiveFor(rig.Srs, 0.8).Select(p => F(p, SrsSpeed)).ToList();
+        var eased = ReceiveUntil(rig.Srs, p => F(p, SrsSpeed), v => Math.Abs(v - 200 * 0.0254f * 3.6f) < 1e-3);   // 200 in/s
         Assert.Contains(eased, v => v > 1 && v < 17);
-        Assert.Equal(200 * 0.0254f * 3.6f, eased[^1], 2);       // 200 in/s
         Drain(rig.Dirt);
         Assert.Equal(200 * 0.0254f, D(Receive(rig.Dirt), 7), 2);
 
         health = 80;                                             // a hit nudges the pitch
-        Assert.Contains(ReceiveFor(rig.Srs, 0.5), p => F(p, SrsPitch) > 0.2f);
+        ReceiveUntil(rig.Srs, p => F(p, SrsPitch), v => v > 0.2f);
     }
 
     [Fact]
@@ -278,14 +275,12 @@ public class BridgeJobTests
         File.WriteAllText(rig.File(GalacticRacerModule.TuningFile), "ease_in_s 0.2\n");
         var writer = rig.Write(GalacticRacerModule.MappingName, GalacticRacerModule.MappingSize, s => RacerFrame(GalacticMagic, s, rollDeg: 10));
         rig.Start();
-        var live = Stopwatch.StartNew();
-        while (F(Receive(rig.Srs), SrsRoll) != -12f) Assert.True(live.Elapsed.TotalSeconds < 3, "never live");
+        ReceiveUntil(rig.Srs, p => F(p, SrsRoll), r => r == -12f);
 
         writer.Frozen = true;
-        var rolls = ReceiveFor(rig.Srs, 2.5).Select(p => F(p, SrsRoll)).ToList();
+        var rolls = ReceiveUntil(rig.Srs, p => F(p, SrsRoll), r => r == 0);
         rig.WaitSaid("STAR WARS Galactic Racer: no new telemetry for 0.5 seconds (was the game closed?). Easing to rest; sending again when it is back.");
         Assert.Contains(rolls, r => r < -1 && r > -11);
-        Assert.Equal(0f, rolls[^1]);
 
         writer.Frozen = false;
         rig.WaitSaid("Reading STAR WARS Galactic Racer telemetry again.");

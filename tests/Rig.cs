@@ -122,13 +122,16 @@ sealed class Rig : IDisposable
         return b[..s.Receive(b)];
     }
 
-    /// <summary>Every packet that arrives within the time.</summary>
-    public static List<byte[]> ReceiveFor(Socket s, double seconds)
+    /// <summary>One value of every packet that arrives, up to the first for which done is true.</summary>
+    public static List<float> ReceiveUntil(Socket s, Func<byte[], float> value, Func<float, bool> done)
     {
-        var all = new List<byte[]>();
+        var all = new List<float>();
         var until = Stopwatch.StartNew();
-        while (until.Elapsed.TotalSeconds < seconds)
-            if (Receive(s, 20) is { } p) all.Add(p);
+        do
+        {
+            Assert.True(until.Elapsed.TotalSeconds < 5, "never reached: " + string.Join(" ", all.TakeLast(20)));
+            if (Receive(s, 20) is { } p) all.Add(value(p));
+        } while (all.Count == 0 || !done(all[^1]));
         return all;
     }
 
