@@ -10,14 +10,14 @@ namespace Evrovo.TelemetryBridge
         /// <summary>False means the game went away (very normal for these games).</summary>
         bool TryOpen(out string whyNot);
         /// <summary>Fills the shared InputEvent; false means nothing this module should use this
-        /// pass (UDP timeout, memory frame already seen). Data is only valid in Kind.Datagram.</summary>
+        /// pass (UDP timeout). A memory frame already seen is Kind.NoNewData.</summary>
         bool Next(out InputEvent e);
         /// <summary>Tick of the last new data while this source is connected.</summary>
         long LastNewData { get; }
     }
 
     /// <summary>
-    /// NoNewData sets no Data. Datagram is the only kind whose Data may be read.
+    /// NoNewData sets no Data. Datagram and MemoryFrame are the only kinds whose Data may be read.
     /// </summary>
     public enum InputKind { Datagram, MemoryFrame, NoNewData, Tick }
 
