@@ -1,6 +1,7 @@
 // Stand-in for the named shared memory a game's motion plugin publishes in: on this machine the
 // file /dev/shm/<name after its last backslash>, which the bridge's SharedMemorySource opens.
-// It is left in place when the stand-in stops, so its last frame stays frozen there.
+// The file is deleted when the stand-in stops, as a named map goes away with the game on Windows;
+// a mapping the bridge still holds open keeps reading the last frame, so its ease to rest is seen.
 using System.IO.MemoryMappedFiles;
 
 namespace Evrovo.TelemetryBridge.Stubs;
@@ -9,10 +10,11 @@ public sealed class SharedMemoryFile : IDisposable
 {
     readonly MemoryMappedFile map;
     readonly MemoryMappedViewAccessor view;
+    readonly string path;
 
     public SharedMemoryFile(string name, int size)
     {
-        string path = "/dev/shm/" + name[(name.LastIndexOf('\\') + 1)..];
+        path = "/dev/shm/" + name[(name.LastIndexOf('\\') + 1)..];
         map = MemoryMappedFile.CreateFromFile(path, FileMode.OpenOrCreate, null, size);
         view = map.CreateViewAccessor(0, size);
         Console.WriteLine($"Writing {name} at 60 Hz into {path}.");
@@ -24,5 +26,6 @@ public sealed class SharedMemoryFile : IDisposable
     {
         view.Dispose();
         map.Dispose();
+        File.Delete(path);
     }
 }
