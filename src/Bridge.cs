@@ -170,8 +170,7 @@ public sealed class Bridge : IDisposable
     /// when it is absent or readable.</summary>
     void SayIfTuningUnreadable(IGameModule m)
     {
-        string name;
-        try { name = m.TuningFileName; } catch { return; }
+        string name = m.TuningFileName;
         if (name == null) return;
         string path = Path.Combine(env.BaseDirectory, name);
         if (!Path.Exists(path)) return;

@@ -3,6 +3,7 @@
 // The file is deleted when the stand-in stops, as a named map goes away with the game on Windows;
 // a mapping the bridge still holds open keeps reading the last frame, so its ease to rest is seen.
 using System.IO.MemoryMappedFiles;
+using Evrovo.TelemetryBridge.Memory;
 
 namespace Evrovo.TelemetryBridge.Stubs;
 
@@ -14,7 +15,7 @@ public sealed class SharedMemoryFile : IDisposable
 
     public SharedMemoryFile(string name, int size)
     {
-        path = "/dev/shm/" + name[(name.LastIndexOf('\\') + 1)..];
+        path = SharedMemorySource.FilePath(name);
         map = MemoryMappedFile.CreateFromFile(path, FileMode.OpenOrCreate, null, size);
         view = map.CreateViewAccessor(0, size);
         Console.WriteLine($"Writing {name} at 60 Hz into {path}.");

@@ -147,7 +147,7 @@ sealed class Rig : IDisposable
     /// <summary>Writes frames into a module's shared memory, as its game's plugin does.</summary>
     public FrameWriter Write(string mappingName, int mappingSize, Func<uint, byte[]> frame)
     {
-        var w = new FrameWriter("/dev/shm/" + Env.MappingName(mappingName), mappingSize, frame);
+        var w = new FrameWriter(Memory.SharedMemorySource.FilePath(Env.MappingName(mappingName)), mappingSize, frame);
         writers.Add(w);
         return w;
     }

@@ -30,6 +30,9 @@ public sealed class SharedMemorySource : ITelemetrySource
 
     public long LastNewData { get; private set; }
 
+    /// <summary>The file that stands for the map off Windows: /dev/shm/&lt;name after its last backslash&gt;.</summary>
+    public static string FilePath(string name) => "/dev/shm/" + name[(name.LastIndexOf('\\') + 1)..];
+
     public bool TryOpen(out string whyNot)
     {
         try
@@ -37,7 +40,7 @@ public sealed class SharedMemorySource : ITelemetrySource
             map = OperatingSystem.IsWindows()
                 ? MemoryMappedFile.OpenExisting(name, MemoryMappedFileRights.Read)
                 : MemoryMappedFile.CreateFromFile(
-                    new FileStream("/dev/shm/" + name[(name.LastIndexOf('\\') + 1)..], FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete),
+                    new FileStream(FilePath(name), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete),
                     null, 0, MemoryMappedFileAccess.Read, HandleInheritability.None, leaveOpen: false);
             view = map.CreateViewAccessor(0, size, MemoryMappedFileAccess.Read);
         }
