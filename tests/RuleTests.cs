@@ -193,16 +193,24 @@ public sealed class RuleTests : IDisposable
     {
         IGameModule m = Started(Modules.CreateAll().Single(g => g.Id == id), Context());
         bool titan = id == "titanfall2";
-        Func<uint, long, byte[]> frame = titan ? (s, t) => TitanFrame(s, t, t / (double)Stopwatch.Frequency)
+        Func<uint, long, byte[]> frame = titan ? (s, t) => Turning(TitanFrame(s, t, t / (double)Stopwatch.Frequency), t)
             : (s, _) => RacerFrame(id == "nfs-hpr" ? NfsMagic : GalacticMagic, s);
+        static byte[] Turning(byte[] b, long t)           // the Titan turns at 30 degrees a second
+        {
+            BitConverter.TryWriteBytes(b.AsSpan(OffAngles + 4), (float)(30.0 * t / Stopwatch.Frequency % 360 - 180));
+            return b;
+        }
         Func<SrsFrame, float> value = titan ? f => f.Speed : f => f.Roll;
         float target = titan ? 200 * 0.0254f * 3.6f : -12f;
         long ts = 0;
         uint seq = 0;
+        float yaw = 0;
         List<float> Run(int steps, bool fresh, Func<uint, long, byte[]> make = null) => Enumerable.Range(0, steps).Select(_ =>
         {
             ts += Stopwatch.Frequency / 50;
-            return value(Step(m, fresh ? InputKind.MemoryFrame : InputKind.NoNewData, fresh ? (make ?? frame)(++seq, ts) : null, ts).Srs);
+            SrsFrame srs = Step(m, fresh ? InputKind.MemoryFrame : InputKind.NoNewData, fresh ? (make ?? frame)(++seq, ts) : null, ts).Srs;
+            yaw = srs.Yaw;
+            return value(srs);
         }).ToList();
 
         // a version this bridge does not read is said once and keeps the rig level
@@ -212,11 +220,12 @@ public sealed class RuleTests : IDisposable
         var easedIn = Run(150, true);      // the racers' frames say 10 ms a frame: eased over 100 of them
         Assert.Contains(easedIn, v => Math.Abs(v) > 0.1 * Math.Abs(target) && Math.Abs(v) < 0.9 * Math.Abs(target));
         Assert.Equal(target, easedIn[^1], 2);
+        Assert.Equal(titan, Math.Abs(yaw) > 5);
 
         var stale = Run(100, false);
         Assert.Equal(target, stale[9], 2);                  // 200 ms: still fresh
         Assert.Contains(stale, v => Math.Abs(v) > 0.1 * Math.Abs(target) && Math.Abs(v) < 0.9 * Math.Abs(target));
-        Assert.Equal(0f, stale[^1]);
+        Assert.Equal((0f, 0f), (stale[^1], yaw));          // the seat's yaw goes home with the rest
 
         Run(150, true);
         var stop = m.Stop(StopReason.GameExited).ToList();

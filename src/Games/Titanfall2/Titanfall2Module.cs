@@ -1195,8 +1195,15 @@ public sealed class Titanfall2Module : IGameModule
             return;
         }
         // Dropping the held hull yaw means the next sample only re-homes; the jump across the gap
-        // is not counted as a turn.
-        if (!following) { hullHave = false; return; } // gap or loss: re-home the window
+        // is not counted as a turn. Meanwhile the seat's yaw goes home, as pitch and roll do.
+        if (!following) // gap or loss: re-home the window
+        {
+            hullHave = false;
+            washY = 0;
+            yawLp = 0;
+            yawOut = MoveTo(yawOut, 0, d.YawRateDps * kdt);
+            return;
+        }
         if (sample is { } s)
         {
             float a = s.AngY;
