@@ -408,10 +408,10 @@ public sealed class Bridge : IDisposable
                         break;
                     }
                 }
-                // A faulted session keeps looping only to notice exit or conflicts, sending
-                // nothing.
-                if (broken) { Sleep(0.25, ct); continue; }
-                if (!opened)
+                // A faulted session keeps looping only to notice exit or conflicts and to show
+                // that it stopped, sending nothing.
+                if (broken) Sleep(0.25, ct);
+                else if (!opened)
                 {
                     if (src.TryOpen(out string why))
                     {
@@ -430,7 +430,7 @@ public sealed class Bridge : IDisposable
                     }
                 }
 
-                if (src.Next(out InputEvent ev))
+                if (!broken && src.Next(out InputEvent ev))
                 {
                     // Cleared every event so values from the previous step never leak into a frame
                     // the module leaves partly filled.
@@ -466,7 +466,7 @@ public sealed class Bridge : IDisposable
 
                 // Only forced shared-memory sessions detect a stopped game this way, since the
                 // process check is skipped for them; over 2 s without new data ends the session.
-                if (forced && !spec.IsUdp && Stopwatch.GetTimestamp() - src.LastNewData > env.WriterGoneSeconds * Stopwatch.Frequency)
+                if (forced && !broken && !spec.IsUdp && Stopwatch.GetTimestamp() - src.LastNewData > env.WriterGoneSeconds * Stopwatch.Frequency)
                 {
                     reason = StopReason.GameExited;
                     // No message if nothing was ever sent, so a game not yet writing stays quiet.
