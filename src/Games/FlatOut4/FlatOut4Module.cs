@@ -544,9 +544,12 @@ namespace Evrovo.TelemetryBridge.Games.FlatOut4
             srs.Rpm = live ? J("RPM") : 0f;
             srs.MaxRpm = live ? MathF.Max(J("RPM"), 1f) / MathF.Max(J("RPMRatio"), 0.01f) : 8000f;
             srs.Gear = live ? (int)J("Gear") : 0;
+            // The stored rebound goes out on the surge as one half-sine over the second after it
+            // was set: a -1.2 G dive with stop_bounce 0.35 peaks at +0.42 G half a second later.
+            float surge = surgeOut + (bounceT < 1f ? bounceAmp * MathF.Sin(MathF.PI * bounceT) : 0f);
             // Pitch adds the body pitch to the limited surge. For example, 3° * 2 + (-0.5 G * 15)
             // = -1.5, and the result is clamped to ±60.
-            srs.Pitch = live ? Clamp(J("PitchDegrees") * gPitch + surgeOut * gSurgePitch, -60f, 60f) : 0f;
+            srs.Pitch = live ? Clamp(J("PitchDegrees") * gPitch + surge * gSurgePitch, -60f, 60f) : 0f;
             srs.Roll = live ? Clamp(J("RollDegrees") * gRoll, -60f, 60f) : 0f;
             srs.Yaw = live ? J("YawDegrees") : 0f;
 
@@ -600,7 +603,7 @@ namespace Evrovo.TelemetryBridge.Games.FlatOut4
                 }
             }
             srs.VerticalAcceleration = live ? Clamp(heaveV * gHeave + grain, -10f, 10f) : 0f;
-            srs.LongitudinalAcceleration = live ? Clamp(surgeOut * gSurge, -10f, 10f) : 0f;
+            srs.LongitudinalAcceleration = live ? Clamp(surge * gSurge, -10f, 10f) : 0f;
             // each corner's suspension centred in its own range: (travel - maxTravel/2) * 100.
             srs.SuspensionFL = live ? SusScaled("SuspensionTravelFL", "SuspensionMaxTravelFL") : 0f;
             srs.SuspensionFR = live ? SusScaled("SuspensionTravelFR", "SuspensionMaxTravelFR") : 0f;
@@ -616,7 +619,7 @@ namespace Evrovo.TelemetryBridge.Games.FlatOut4
         private void ResetExtremes()
         {
             // The minimum starts at MaxValue and the maximum at MinValue, so the first Ext call
-            // sets both. A window with no frames would print those extreme values.
+            // sets both. A window with no frames still holds them, and StatusLine shows no range.
             for (int i = 0; i < 6; i++)
             {
                 srsMin[i] = float.MaxValue;
@@ -629,6 +632,7 @@ namespace Evrovo.TelemetryBridge.Games.FlatOut4
         {
             string s;
             if (frames == 0) s = "no telemetry yet - start a race";
+            else if (srsMin[0] > srsMax[0]) s = "no new telemetry";
             else
                 s = $"{(lastLive ? "live" : "menu/paused")} | {lastSpeed * 3.6f:F0} km/h | " +
                     $"sent pitch[{srsMin[0]:F1},{srsMax[0]:F1}] roll[{srsMin[1]:F1},{srsMax[1]:F1}] heave[{srsMin[2]:F1},{srsMax[2]:F1}] " +
