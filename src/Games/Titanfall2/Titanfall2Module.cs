@@ -1185,18 +1185,11 @@ public sealed class Titanfall2Module : IGameModule
         }
         Mix();
 
-        // Yaw: accumulate the game's yaw changes, wash them out, soft-cap the travel.
-        if (d.YawFeed == 0)
-        {
-            hullHave = false;
-            washY = 0;
-            yawLp = 0;
-            yawOut = MoveTo(yawOut, 0, d.YawRateDps * kdt);
-            return;
-        }
-        // Dropping the held hull yaw means the next sample only re-homes; the jump across the gap
-        // is not counted as a turn. Meanwhile the seat's yaw goes home, as pitch and roll do.
-        if (!following) // gap or loss: re-home the window
+        // Yaw: accumulate the game's yaw changes, wash them out, soft-cap the travel. With yaw off,
+        // or in a gap or loss, the seat's yaw goes home as pitch and roll do, and dropping the held
+        // hull yaw means the next sample only re-homes the window: the jump across the gap is not
+        // counted as a turn.
+        if (d.YawFeed == 0 || !following)
         {
             hullHave = false;
             washY = 0;
