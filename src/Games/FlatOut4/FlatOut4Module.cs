@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using Evrovo.TelemetryBridge;
 
 namespace Evrovo.TelemetryBridge.Games.FlatOut4
 {

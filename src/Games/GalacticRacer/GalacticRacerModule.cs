@@ -1,8 +1,6 @@
 using System.Buffers.Binary;
 using System.Diagnostics;
 using System.Globalization;
-using System.IO.MemoryMappedFiles;
-using System.Runtime.InteropServices;
 
 namespace Evrovo.TelemetryBridge.Games.GalacticRacer;
 

@@ -5,8 +5,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 
-using Evrovo.TelemetryBridge.Memory;
-
 namespace Evrovo.TelemetryBridge.Games.Titanfall2;
 
 /// <summary>
