@@ -297,30 +297,30 @@ public sealed class GalacticRacerModule : IGameModule
                 bool fresh = seqMoved && (now - lastSeqChange) <= Stopwatch.Frequency / 4;
 
                 float dtS  = F(s, 20);
-                float spM  = F(s, 48);
-                float spK  = F(s, 52);
+                float sMps = F(s, 48);
+                float sKmh = F(s, 52);
                 float rpm  = F(s, 60);
-                float rRat = F(s, 64);
-                float p    = F(s, 76);
-                float r    = F(s, 80);
-                float yw   = F(s, 84);
-                float vxx  = F(s, 88);
-                float vyy  = F(s, 92);
-                float vzz  = F(s, 96);
-                float axx  = F(s, 100);
-                float ayy  = F(s, 116);
-                float azz  = F(s, 120);
-                float pr   = F(s, 128);
-                float rr   = F(s, 132);
-                float yr   = F(s, 136);
+                float rpmRatio = F(s, 64);
+                float steer = F(s, 76);
+                float vx   = F(s, 80);
+                float vy   = F(s, 84);
+                float vz   = F(s, 88);
+                float ax   = F(s, 92);
+                float ay   = F(s, 96);
+                float az   = F(s, 100);
+                float rRad = F(s, 116);
+                float pRad = F(s, 120);
+                float rDeg = F(s, 128);
+                float pDeg = F(s, 132);
+                float yDeg = F(s, 136);
                 float posx = F(s, 164);
                 float posy = F(s, 168);
                 float posz = F(s, 172);
 
-                bool allFinite = float.IsFinite(dtS) && float.IsFinite(spM) && float.IsFinite(spK) &&
-                                 float.IsFinite(rpm) && float.IsFinite(rRat) && float.IsFinite(p) && float.IsFinite(r) && float.IsFinite(yw) &&
-                                 float.IsFinite(vxx) && float.IsFinite(vyy) && float.IsFinite(vzz) && float.IsFinite(axx) && float.IsFinite(ayy) &&
-                                 float.IsFinite(azz) && float.IsFinite(pr) && float.IsFinite(rr) && float.IsFinite(yr) &&
+                bool allFinite = float.IsFinite(dtS) && float.IsFinite(sMps) && float.IsFinite(sKmh) &&
+                                 float.IsFinite(rpm) && float.IsFinite(rpmRatio) && float.IsFinite(steer) && float.IsFinite(vx) && float.IsFinite(vy) &&
+                                 float.IsFinite(vz) && float.IsFinite(ax) && float.IsFinite(ay) && float.IsFinite(az) && float.IsFinite(rRad) &&
+                                 float.IsFinite(pRad) && float.IsFinite(rDeg) && float.IsFinite(pDeg) && float.IsFinite(yDeg) &&
                                  float.IsFinite(posx) && float.IsFinite(posy) && float.IsFinite(posz);
                 live = onTrack && fresh && allFinite;
 
@@ -329,11 +329,7 @@ public sealed class GalacticRacerModule : IGameModule
                     // The plugin's own frame time is used when it is in (0, 0.1] s; otherwise the
                     // bridge's clamped elapsed time is used.
                     if (dtS >0 && dtS <= 0.1f) kdt = Clamp(dtS, 0.001f, 0.1f);
-                    // Shape takes its inputs in a different order than they are read: the
-                    // third-from-last to fifth-from-last arguments (pr, rr, yr) land in rDeg,
-                    // pDeg, yDeg, and ayy/azz land in rRad/pRad. The parameter names, not the
-                    // local names, say what each value becomes.
-                    Shape(kdt, spM, spK, rpm, rRat, p, r, yw, vxx, vyy, vzz, axx, pr, rr, yr, ayy, azz);
+                    Shape(kdt, sMps, sKmh, rpm, rpmRatio, steer, vx, vy, vz, ax, ay, az, rDeg, pDeg, yDeg, rRad, pRad);
                     posX = posx; posY = posy; posZ = posz;
                     //yaw already set in Shape
                 }
@@ -365,12 +361,13 @@ public sealed class GalacticRacerModule : IGameModule
     /// </summary>
     private void Shape(float kdt, float sMps, float sKmh, float rpm, float rpmRatio, float steer, float vx, float vy, float vz, float ax, float ay, float az, float rDeg, float pDeg, float yDeg, float rRad, float pRad)
     {
-        // Vertical plugin acceleration feeds the surge filter, and lateral feeds sway; the forward
-        // acceleration is never passed in. Example: az = 19.6133 m/s² gives heaveG = 2 g.
-        float heaveG = az / G;
+        // The plugin's axes are x to the side, y up and z forward: forward acceleration feeds
+        // the surge filter, lateral sway and vertical heave. Example: az = 19.6133 m/s² gives
+        // surgeRaw = 2 g.
+        float surgeRaw = az / G;
         float swayRaw = ax / G;
-        float surgeRaw = ay / G;
-        float longSignedV = Math.Abs(sMps) > d.TractionMinSpeed ? vx : 0f;
+        float heaveRaw = ay / G;
+        float traction = Math.Abs(sMps) > d.TractionMinSpeed ? vx : 0f;
 
         // One-pole smoothing factors from a time constant: a = dt / (tau + dt). With dt = 0.01 s
         // and PunchMs = 25, aA = 0.01 / 0.035 ≈ 0.286; GlideMs = 100 gives aL ≈ 0.091. A zero time
@@ -379,7 +376,7 @@ public sealed class GalacticRacerModule : IGameModule
         float aL = kdt / ((d.GlideMs / 1000f) + kdt);
         float aR = kdt / ((d.SurgeMs / 1000f) + kdt);
 
-        surgeG += (heaveG - surgeG) * aR; 
+        surgeG += (surgeRaw - surgeG) * aR; 
         // Slew limit in g per second: moving away from zero is held to SurgeBuildGS, moving back
         // towards zero to SurgeReleaseGS. With the defaults and dt = 0.01 s, one step moves at
         // most 0.06 g building or 0.12 g releasing.
@@ -392,8 +389,8 @@ public sealed class GalacticRacerModule : IGameModule
         // through; smaller changes glide. ImpactG = 0 keeps every change on the glide constant.
         swayG += spikeErr * (d.ImpactG > 0f && Math.Abs(spikeErr) > d.ImpactG ? aA : aL);
 
-        heaveV += (surgeRaw - heaveV) * aA;
-        tracS += (longSignedV - tracS) * aL;
+        heaveV += (heaveRaw - heaveV) * aA;
+        tracS += (traction - tracS) * aL;
 
         // speed and rpm
         tgt[Speed] = Math.Max(sKmh, 0f);
