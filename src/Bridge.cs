@@ -483,13 +483,13 @@ public sealed class Bridge : IDisposable
                     shownAt = Stopwatch.GetTimestamp() + Stopwatch.Frequency;
                     // With Dirt on each frame counts two packets, so the count is halved to show
                     // frames a second, e.g. 120 packets → 60.
-                    int perSecond = dirtOn ? 2 : 1;
-                    string oddity;
-                    try { oddity = m.StatusLine(); }
-                    catch (Exception) { oddity = "status unavailable"; }
+                    int packetsPerFrame = dirtOn ? 2 : 1;
+                    string detail;
+                    try { detail = m.StatusLine(); }
+                    catch (Exception) { detail = "status unavailable"; }
                     string line = broken
                         ? m.DisplayName + ": stopped (see above)"
-                        : $"{m.DisplayName} | {n / perSecond} packets a second | {oddity}";
+                        : $"{m.DisplayName} | {n / packetsPerFrame} packets a second | {detail}";
                     env.Status(line);
                 }
             }
@@ -512,7 +512,7 @@ public sealed class Bridge : IDisposable
             using var clock = new PollTimer(1.0 / ctx.StopFrameIntervalSeconds);
             OutputFrame pending = null;
             bool timedOut = false;
-            foreach (OutputFrame out_ in m.Stop(broken ? StopReason.Faulted : reason))
+            foreach (OutputFrame stopFrame in m.Stop(broken ? StopReason.Faulted : reason))
             {
                 // Each frame is sent one step late, so the last one is always sent after the loop,
                 // even when the budget ran out.
@@ -521,7 +521,7 @@ public sealed class Bridge : IDisposable
                     Send(pending, dirtOn, srsWriter);
                     clock.Wait();
                 }
-                pending = out_;
+                pending = stopFrame;
                 // The budget only applies when the bridge is closing; other stops ease through
                 // every frame.
                 if (reason == StopReason.BridgeClosing && budget.Elapsed.TotalSeconds > env.StopBudgetSeconds)
@@ -550,16 +550,16 @@ public sealed class Bridge : IDisposable
     {
         if (dirtOn)
         {
-            byte[] bytes = dirtWriter.Serialize(f.Dirt);
+            byte[] dirtBytes = dirtWriter.Serialize(f.Dirt);
             // Send failures are ignored; the packet still counts as sent.
-            try { tx.Send(bytes, bytes.Length, dirtDest); } catch { }
+            try { tx.Send(dirtBytes, dirtBytes.Length, dirtDest); } catch { }
             PacketsSent++;
         }
         // Dirt always goes out before the fault check; SRS is skipped when the module flagged a
         // fault.
         if (f.FaultAfterDirt != null) return false;
-        byte[] bytes2 = srsWriter.Serialize(f.Srs);
-        try { tx.Send(bytes2, bytes2.Length, srsDest); } catch { }
+        byte[] srsBytes = srsWriter.Serialize(f.Srs);
+        try { tx.Send(srsBytes, srsBytes.Length, srsDest); } catch { }
         PacketsSent++;
         return true;
     }
