@@ -53,7 +53,7 @@ namespace Evrovo.TelemetryBridge
                             opt.SrsVersion = sv;
                             break;
                         }
-                        case "--dirt": { string v = Value(args, ref i, a); opt.Dirt = v == "on" ? true : v == "off" ? (bool?)false : throw new ArgumentException("--dirt takes on or off."); break; }
+                        case "--dirt": { string v = Value(args, ref i, a); opt.Dirt = v == "on" ? true : v == "off" ? false : throw new ArgumentException("--dirt takes on or off."); break; }
                         case "--local-only": opt.LocalOnly = true; break;
                         case "--no-auto": opt.NoAuto = true; break;
                         case "--exit-after-game": opt.ExitAfterGame = true; break;
@@ -86,8 +86,7 @@ namespace Evrovo.TelemetryBridge
                 return 0;
             }
 
-            bool created;
-            using var mutex = new Mutex(false, @"Local\EVROVO-Telemetry-Bridge", out created);
+            using var mutex = new Mutex(false, @"Local\EVROVO-Telemetry-Bridge", out _);
             bool owner;
             try { owner = mutex.WaitOne(0); } catch (AbandonedMutexException) { owner = true; }
             if (!owner)

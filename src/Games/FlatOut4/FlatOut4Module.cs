@@ -56,7 +56,6 @@ namespace Evrovo.TelemetryBridge.Games.FlatOut4
         private int inPort = 20777;
 
         // CLI tuning, file wins: a flag only replaces a compiled default, applied in CLI order.
-        private readonly List<KeyValuePair<string, float>> cliGains = new();
         private readonly List<object> cliOrder = new(); // smooth (float) and gains (pair), CLI order
         private const float CompiledGHeave = 7, CompiledGPitch = 2, CompiledGRoll = 1.5f, CompiledGSway = 1.5f, CompiledGSurge = 1.5f, CompiledGTraction = 10;
         private const float CompiledSmoothMs = 60, CompiledGlideMs = 120, CompiledGSurgePitch = 15, CompiledGBrakeSlide = 6, CompiledTractionGate = 30;
@@ -230,7 +229,7 @@ namespace Evrovo.TelemetryBridge.Games.FlatOut4
 
         /// <summary>The reason shown for a fault: the tuning values that are not usable and where
         /// they came from, or a fixed text for bad telemetry; null when neither applies.</summary>
-        public string DescribeFault(System.Exception error)
+        public string DescribeFault(Exception error)
         {
             // REASONS ARE THE LABELLED VALUES, NEVER THE ERROR TEXT: an exception's message
             // could carry anything.
@@ -526,8 +525,6 @@ namespace Evrovo.TelemetryBridge.Games.FlatOut4
                 return true;
             }
         }
-
-        bool IGameModule.Step(in InputEvent input, OutputFrame frame) => Step(in input, frame);
 
         /// <summary>
         /// The SRS half only, into the caller's SrsFrame: the live values or the neutral tail.

@@ -225,7 +225,7 @@ public sealed class NfsHprModule : IGameModule
         if (b.Length < FrameSize) return "EVROVO NFS Motion data is too short.";
         uint magic = U(b, 0);
         if (magic == 0) { empty = true; return null; }
-        if (magic != Magic || H(b, 4) != 1 || H(b, 6) != 48 || U(b, 8) != (uint)FrameSize)
+        if (magic != Magic || H(b, 4) != 1 || H(b, 6) != 48 || U(b, 8) != FrameSize)
             return "EVROVO NFS Motion data version not supported (this bridge reads version 1). Sending a level rig.";
         return null;
     }

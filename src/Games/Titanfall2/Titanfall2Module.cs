@@ -393,7 +393,7 @@ public sealed class Titanfall2Module : IGameModule
         // as a fault.
         if (magic == 0) { empty = true; return null; } // not written yet
         if (magic != Magic || H(b, OffVersion) != 1u ||
-            H(b, OffHeaderSize) != OffVelocity || U(b, OffFrameSize) != (uint)FrameSize)
+            H(b, OffHeaderSize) != OffVelocity || U(b, OffFrameSize) != FrameSize)
             return UnknownHeader;
         return null;
     }
@@ -1091,13 +1091,11 @@ public sealed class Titanfall2Module : IGameModule
             if (!live && wasLive) { rejectedSinceLive = true; lastWhy = NoNewData; }
         }
 
-        bool transitionLive = live;
         // A discontinuity while already live, or a local stall, restarts the ease-in from the
         // current output rather than snapping.
         bool resync = live && (jumped && wasLive || hitch);
-        float stepDt = dt;
         Frame? sample = live && newSample ? fr : null;
-        Advance(transitionLive, resync, stepDt, sample, live);
+        Advance(live, resync, dt, sample, live);
         wasLive = live;
         framesTotal++;
         lastLive = live;
@@ -1442,7 +1440,5 @@ public sealed class Titanfall2Module : IGameModule
     public int DefaultSrsVersion { get; } = 103;
     /// <summary>Standard layout for the version.</summary>
     public SrsLayout LayoutForSrsVersion(int version) => SrsLayout.ForVersionStandard(version);
-
-    bool IGameModule.Step(in InputEvent input, OutputFrame frame) => Step(input, frame);
     #endregion
 }
