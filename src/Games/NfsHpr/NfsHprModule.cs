@@ -610,7 +610,7 @@ public sealed class NfsHprModule : IGameModule
         float dt = (float)ctx.StopFrameIntervalSeconds;
         // The ease-out rate is at least 1/1.4 per second, so the channels rest within about 1.4 s
         // even when ease_out_s is larger.
-        float easeRate = MathF.Max(1f / d.EaseOutS, 0.71428573f);
+        float easeRate = MathF.Max(1f / d.EaseOutS, 1f / 1.4f);
         // Yaw swings at least fast enough to reach zero within about 1.4 s: 140 degrees gives 100
         // deg/s.
         float yawRate = MathF.Max(d.YawEaseDegS, MathF.Abs(yawOut) / 1.4f);

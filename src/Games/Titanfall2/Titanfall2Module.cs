@@ -693,7 +693,7 @@ public sealed class Titanfall2Module : IGameModule
 
             // Slopes beyond 20 g (20 x 386.08858 in/s^2) are clamped before the low-pass so one
             // bad sample cannot dominate it.
-            const double maxAccel = 7721.7716; // 20 g in in/s^2
+            const double maxAccel = 20 * InchesPerG; // 20 g in in/s^2
             double gx = Slope(rvx, d.AccelWindow);
             double gy = Slope(rvy, d.AccelWindow);
             double gz = Slope(rvz, d.AccelWindow);
@@ -781,8 +781,8 @@ public sealed class Titanfall2Module : IGameModule
                 if (!falling) airT = 0;
                 airT += dt;
                 double depth = Math.Min(1.0, -vz / 2000.0);
-                airP = d.DropAirPitchDeg * depth * Math.Sin(4.39822971502571 * airT);
-                airR = d.DropAirRollDeg * depth * Math.Sin(8.168140899333462 * airT);
+                airP = d.DropAirPitchDeg * depth * Math.Sin(2 * Math.PI * 0.7 * airT);
+                airR = d.DropAirRollDeg * depth * Math.Sin(2 * Math.PI * 1.3 * airT);
             }
             else if (falling)
             {
