@@ -75,12 +75,12 @@ public interface IGameModule
     InputSpec Input { get; }
     SrsIdentity Srs { get; }
 
-    /// <summary>The layout to write when --srs-version is not given.</summary>
+    /// <summary>The layout to write when --srs-ver is not given.</summary>
     int DefaultSrsVersion { get; }
     /// <summary>Layout for a version number. Throws ArgumentOutOfRangeException for unknown versions.</summary>
     SrsLayout LayoutForSrsVersion(int version);
 
-    /// <summary>When --dirt/--no-dirt is not given.</summary>
+    /// <summary>When --dirt is not given.</summary>
     bool DirtOnByDefault { get; }
 
     /// <summary>Read the tuning file and anything else (saved settings, install health). Throw ArgumentException for bad input.</summary>

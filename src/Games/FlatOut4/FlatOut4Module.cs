@@ -36,7 +36,7 @@ namespace Evrovo.TelemetryBridge.Games.FlatOut4
         /// <summary>FlatOut 4 VR's own file; the old bridge-tuning.cfg name is kept as a
         /// fallback for existing users.</summary>
         public const string TuningFile = "flatout4-tuning.cfg";
-        public const string FlownTuningFile = "bridge-tuning.cfg";
+        public const string OldTuningFile = "bridge-tuning.cfg";
 
         public IReadOnlyList<string> ProcessNames { get; } = new[] { "Flatout" };
         public IReadOnlyList<string> CliFlagsWithValue { get; } = new[] { "--in", "--srs-gain", "--srs-smooth" };
@@ -272,7 +272,7 @@ namespace Evrovo.TelemetryBridge.Games.FlatOut4
             {
                 string path = Path.Combine(ctx.BaseDirectory, TuningFile);
                 if (!File.Exists(path))
-                    path = Path.Combine(ctx.BaseDirectory, FlownTuningFile);   // v2.x name kept as a fallback
+                    path = Path.Combine(ctx.BaseDirectory, OldTuningFile);   // v2.x name kept as a fallback
                 SayTuningSource();
                 if (!File.Exists(path)) return;
                 foreach (string raw in File.ReadAllLines(path))
@@ -323,7 +323,7 @@ namespace Evrovo.TelemetryBridge.Games.FlatOut4
         private void SayTuningSource()
         {
             bool hasNew = File.Exists(Path.Combine(ctx.BaseDirectory, TuningFile));
-            bool hasOld = File.Exists(Path.Combine(ctx.BaseDirectory, FlownTuningFile));
+            bool hasOld = File.Exists(Path.Combine(ctx.BaseDirectory, OldTuningFile));
             string source = hasNew ? (hasOld ? "both" : "new") : (hasOld ? "old" : "none");
             // A message is given only when the source changes. Start sets tuningSource to null, so
             // each session repeats the message once.
@@ -336,12 +336,12 @@ namespace Evrovo.TelemetryBridge.Games.FlatOut4
                     ctx.Say("FlatOut 4 VR: live dials from " + TuningFile + ".");
                     break;
                 case "old":
-                    tuningInUse = FlownTuningFile;   // a faulted value is fixed IN THIS FILE
-                    ctx.Say("FlatOut 4 VR: live dials from " + FlownTuningFile + " (the v2.1 name).");
+                    tuningInUse = OldTuningFile;   // a faulted value is fixed IN THIS FILE
+                    ctx.Say("FlatOut 4 VR: live dials from " + OldTuningFile + " (the v2.1 name).");
                     break;
                 case "both":
                     tuningInUse = TuningFile;
-                    ctx.Say("FlatOut 4 VR: live dials from " + TuningFile + ". " + FlownTuningFile +
+                    ctx.Say("FlatOut 4 VR: live dials from " + TuningFile + ". " + OldTuningFile +
                         " (the v2.1 name) is also here and is NOT used: copy any values you changed there into " +
                         TuningFile + ", or delete " + TuningFile + " to keep using the old file.");
                     break;
@@ -438,7 +438,7 @@ namespace Evrovo.TelemetryBridge.Games.FlatOut4
                 surgeRaw = Math.Clamp(surgeRaw, -3f, 3f);
                 prevSpeed = speed; havePrev = true;
                 float yawAccel = speed * J("YawSpeed") / 9.81f;
-                float vi = (J("SuspensionVelocityFL") + J("SuspensionVelocityFR") + J("SuspensionVelocityRL") + J("SuspensionVelocityRR")) * 0.25f;
+                float suspensionVelocity = (J("SuspensionVelocityFL") + J("SuspensionVelocityFR") + J("SuspensionVelocityRL") + J("SuspensionVelocityRR")) * 0.25f;
                 float slipRaw = (J("LateralSlipRL") + J("LateralSlipRR")) * 0.5f;
 
                 // first-order low-pass filters: smooth_ms for heave and hard sway impulses,
@@ -479,7 +479,7 @@ namespace Evrovo.TelemetryBridge.Games.FlatOut4
                 // impact_g of 0 or less turns this switch off, so sway always uses the glide
                 // filter.
                 swayG += yawImpulse * ((impactG > 0 && MathF.Abs(yawImpulse) > impactG) ? aRaw : aGlide);
-                heaveV += (vi - heaveV) * aRaw;
+                heaveV += (suspensionVelocity - heaveV) * aRaw;
                 tracS += (slipRaw - tracS) * aGlide;
 
                 dirt[34] = swayG;
